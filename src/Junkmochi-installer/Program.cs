@@ -36,11 +36,17 @@ namespace JunkmochiInstaller
                 return;
             }
 
-            var app = new System.Windows.Application();
-            app.Run(new MainWindow());
+            RunWindow();
 
             // Wait for the install ping to land before the process tears down.
             Telemetry.Flush(8000);
+        }
+
+        // Apart from Main, so that /S starts where WPF is absent (Mono).
+        static void RunWindow()
+        {
+            var app = new System.Windows.Application();
+            app.Run(new MainWindow());
         }
     }
 
