@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
-using JunkmochiInstaller;
 using Xunit;
 
 namespace JunkmochiInstaller.Tests
